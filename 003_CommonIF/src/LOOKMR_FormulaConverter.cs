@@ -585,7 +585,7 @@ namespace ValneRia
                     default: i += 1; continue;
                 }
 
-                i = 0;
+                i = 0; k = 0;
                 for (; i < wq; i++)
                 {
                     sFormulaT_Sub = sFormulaT.Substring(i, 1);

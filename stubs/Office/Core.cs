@@ -1,5 +1,5 @@
-// Stand-in for Microsoft Office's shared library (office.dll, Microsoft.Office.Core) and the
-// add-in interfaces of Extensibility.dll: only the members LOOKMR calls, as plain in-memory objects.
+// Stand-in for Microsoft Office's shared library (office.dll, Microsoft.Office.Core):
+// only the members LOOKMR calls, as plain in-memory objects.
 using System;
 using System.Collections.Generic;
 
@@ -46,21 +46,5 @@ namespace Microsoft.Office.Core
     public interface IRibbonExtensibility
     {
         string GetCustomUI(string RibbonID);
-    }
-}
-
-namespace Extensibility
-{
-    public enum ext_ConnectMode { ext_cm_AfterStartup = 0, ext_cm_Startup = 1, ext_cm_External = 2, ext_cm_CommandLine = 3 }
-
-    public enum ext_DisconnectMode { ext_dm_HostShutdown = 0, ext_dm_UserClosed = 1 }
-
-    public interface IDTExtensibility2
-    {
-        void OnConnection(object Application, ext_ConnectMode ConnectMode, object AddInInst, ref Array custom);
-        void OnDisconnection(ext_DisconnectMode RemoveMode, ref Array custom);
-        void OnAddInsUpdate(ref Array custom);
-        void OnStartupComplete(ref Array custom);
-        void OnBeginShutdown(ref Array custom);
     }
 }

@@ -13,7 +13,7 @@ using ValneRia;
 
 namespace ValneRia
 {
-    internal partial class LOOKMR_Contents
+    internal partial class LOOKMR_Contents : IDTExtensibility2, Office.IRibbonExtensibility
     {
         internal static object addInObject = null;
 
@@ -131,6 +131,26 @@ namespace ValneRia
         internal void DisconnectIt()
         {
             AddInInstance.Connect = false;
+        }
+
+        // COMアドインが読み込まれた際に発生
+        public void OnConnection(object Application, ext_ConnectMode ConnectMode, object AddInInst, ref Array custom)
+        {
+            xlApp = (Excel.Application)Application;
+            AddInInstance = (Office.COMAddIn)AddInInst;
+            addInObject = this;
+
+            languageSettings = xlApp.LanguageSettings;
+            LanguageID_UI = languageSettings.LanguageID[Office.MsoAppLanguageID.msoLanguageIDUI];
+
+            CreateResourceUtil();
+            CreateXlDotNetTools();
+            LanguageISO = xl_DotNetTools.languageISO;
+            CreateLicenseControl();
+            CreateRibbonSetting();
+
+            // ユーザー以外による起動のライセンス確認
+            ActivateAddIn(false);
         }
 
         public void OnAddInsUpdate(ref Array custom)

@@ -5,7 +5,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Xl_DotNetTools;
 using xl_SetForRun;
 using Excel=Microsoft.Office.Interop.Excel;
 
@@ -107,6 +106,7 @@ namespace ValneRia{
                     xlApp.ScreenUpdating=true;
                     if(LOOKMR_ConvertFormsManager.CautionMsgBeforeConfirm()==DialogResult.Cancel){
                         LOOKMR_FormulaConverter.UndoRedoDispose();
+                        xlsetForRun.RMV();
                         return false;
                     }
                     formsControler=new LOOKMR_ConvertFormsManager();
