@@ -179,7 +179,7 @@ namespace ValneRia.Tests
             var addIn = new LOOKMR_Contents();
             Dialogs.Answer(() => addIn.AddIn_button_replace(null), Dialogs.OK);
             Assert.Contains("idMso=\"TabFormulas\"", addIn.GetCustomUI(""));
-            Dialogs.Answer(() => addIn.AddIn_button_replace(null), form => form.Close());
+            Dialogs.Answer(() => addIn.AddIn_button_replace(null), Dialogs.Close);
             Assert.Contains("idMso=\"TabFormulas\"", addIn.GetCustomUI(""));
             Dialogs.Answer(() => addIn.AddIn_button_replace(null), Dialogs.Cancel);
             Assert.Contains("idMso=\"TabAddIns\"", addIn.GetCustomUI(""));

@@ -11,6 +11,7 @@ namespace ValneRia.Tests
     {
         internal static readonly Action<Form> OK = form => Click(form, "OK_Btn");
         internal static readonly Action<Form> Cancel = form => Click(form, "Cancel_Btn");
+        internal static readonly Action<Form> Close = form => form.Close();
 
         internal static T Find<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true)[0];
 
@@ -34,7 +35,7 @@ namespace ValneRia.Tests
                 if (form is CommonForm common)
                     record += "|" + common.Label.Text + (common.TextBox.Visible ? "|" + common.TextBox.Text : "");
                 shown.Add(record);
-                Action<Form> answer = queue.Count > 0 ? queue.Dequeue() : f => f.Close();
+                Action<Form> answer = queue.Count > 0 ? queue.Dequeue() : Close;
                 form.BeginInvoke(answer, form);
             };
             timer.Start();

@@ -1,0 +1,13 @@
+using System;
+
+namespace ExcelAddinInstaller
+{
+    static class Program
+    {
+        [STAThread]
+        static int Main(string[] args)
+        {
+            return InstallFlow.Run(args);
+        }
+    }
+}
