@@ -90,6 +90,8 @@ namespace ExcelAddinInstaller
             {
                 // インストールログを開く
                 InstallLog = new StreamWriter(LogFilePath);
+                // プロセス終了時、ファイナライザより先にログを閉じる
+                AppDomain.CurrentDomain.ProcessExit += (s, e) => InstallLog?.Close();
             }
 
 
