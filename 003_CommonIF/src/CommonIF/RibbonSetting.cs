@@ -42,7 +42,11 @@ namespace ValneRia
         /// <summary>customUI の XML。ボタンは保存された配置先のタブに置く。</summary>
         internal string GetRibbonUI()
         {
-            string place = Registry.CurrentUser.OpenSubKey(SettingKey)?.GetValue(PlaceValueName) as string ?? TabAddIns;
+            string place;
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(SettingKey))
+            {
+                place = key?.GetValue(PlaceValueName) as string ?? TabAddIns;
+            }
             return resourceUtil.GetResourceText("Ribbon.xml").Replace("[TabIdMso]", place);
         }
 

@@ -9,7 +9,7 @@ namespace ValneRia
     [ComVisible(false)]
     internal class LOOKMR_ConvertFormsManager
     {
-        private static bool IsJapanese => LOOKMR_Contents.LanguageID_UI == 1041;
+        internal static bool IsJapanese => LOOKMR_Contents.LanguageID_UI == 1041;
         private CommonForm progressForm;
 
         internal LOOKMR_ConvertFormsManager()
@@ -86,7 +86,7 @@ namespace ValneRia
 
         internal LOOKMR_Form_CSE_Stop()
         {
-            bool japanese = LOOKMR_Contents.LanguageID_UI == 1041;
+            bool japanese = LOOKMR_ConvertFormsManager.IsJapanese;
             Text = japanese ? "確定処理の中断" : "Confirmation interrupted";
             Label.Text = japanese
                 ? "確定中のセルから移動しました。確定処理を続けますか？"
