@@ -125,8 +125,6 @@ namespace ValneRia.Tests
 
         private class RibbonControl : IRibbonControl
         {
-            public string Id { get; set; }
-            public string Tag => "";
         }
 
         [Fact]
@@ -138,7 +136,7 @@ namespace ValneRia.Tests
             var shown = Dialogs.Answer(() => addIn.OnConnection(xlApp, Extensibility.ext_ConnectMode.ext_cm_Startup, new COMAddIn(), ref custom),
                 registry => Dialogs.Click(registry, "CloseRegDialog"));
             Assert.Equal(new[] { "LOOKMR License Registration" }, shown);
-            var control = new RibbonControl { Id = "MR2UP_btn" };
+            var control = new RibbonControl();
             Assert.False(addIn.MR2UP_visible(control));
             Assert.True(addIn.VisibleActivationButton(control));
             Assert.True(addIn.EnableAddInMenu(control));

@@ -19,8 +19,6 @@ namespace ExcelHost
 {
     internal class RibbonControl : IRibbonControl
     {
-        public string Id { get; set; }
-        public string Tag => "";
     }
 
     internal class HostWindow : Form, IRibbonUI
@@ -45,10 +43,10 @@ namespace ExcelHost
             Invalidate();
         }
 
-        private object Call(string callback, string id)
+        private object Call(string callback)
         {
             if (callback == null) return null;
-            return addIn.GetType().GetMethod(callback).Invoke(addIn, new object[] { new RibbonControl { Id = id } });
+            return addIn.GetType().GetMethod(callback).Invoke(addIn, new object[] { new RibbonControl() });
         }
 
         private string Attr(XElement e, string name) => e.Attribute(name)?.Value;
@@ -57,32 +55,30 @@ namespace ExcelHost
         public new void Invalidate()
         {
             ribbon.Controls.Clear();
-            bool enabled = (bool?)Call(Attr(menu, "getEnabled"), Attr(menu, "id")) ?? true;
-            ribbon.Controls.Add(new Label { Text = (string)Call(Attr(menu, "getLabel"), Attr(menu, "id")), Image = Picture(menu), ImageAlign = ContentAlignment.MiddleLeft, TextAlign = ContentAlignment.MiddleRight, Width = 100, Height = 40 });
+            bool enabled = (bool?)Call(Attr(menu, "getEnabled")) ?? true;
+            ribbon.Controls.Add(new Label { Text = (string)Call(Attr(menu, "getLabel")), Image = Picture(menu), ImageAlign = ContentAlignment.MiddleLeft, TextAlign = ContentAlignment.MiddleRight, Width = 100, Height = 40 });
             foreach (XElement b in buttons)
             {
                 string id = Attr(b, "id");
                 var button = new Button
                 {
                     Name = id,
-                    Text = (string)Call(Attr(b, "getLabel") ?? Attr(b, "getScreentip"), id),
+                    Text = (string)Call(Attr(b, "getLabel") ?? Attr(b, "getScreentip")),
                     Image = Picture(b),
                     TextImageRelation = TextImageRelation.ImageBeforeText,
                     AutoSize = true,
-                    Visible = (bool?)Call(Attr(b, "getVisible"), id) ?? true,
+                    Visible = (bool?)Call(Attr(b, "getVisible")) ?? true,
                     Enabled = enabled
                 };
                 string action = Attr(b, "onAction");
-                button.Click += (s, e) => { Call(action, id); ShowCells(); };
+                button.Click += (s, e) => { Call(action); ShowCells(); };
                 ribbon.Controls.Add(button);
             }
         }
 
-        public void InvalidateControl(string ControlID) { Invalidate(); }
-
         private System.Drawing.Image Picture(XElement e)
         {
-            var picture = (stdole.IPictureDisp)Call(Attr(e, "getImage"), Attr(e, "id"));
+            var picture = (stdole.IPictureDisp)Call(Attr(e, "getImage"));
             return picture == null ? null : (System.Drawing.Image)GCHandle.FromIntPtr((IntPtr)picture.Handle).Target;
         }
 
@@ -136,7 +132,7 @@ namespace ExcelHost
             object addIn = Activator.CreateInstance(Type.GetType("ValneRia.LOOKMR_Contents, LOOKMR"));
             var connect = (IDTExtensibility2)addIn;
             Array custom = new object[0];
-            connect.OnConnection(xlApp, ext_ConnectMode.ext_cm_Startup, new COMAddIn { ProgId = "LOOKMR.Connect", Object = addIn }, ref custom);
+            connect.OnConnection(xlApp, ext_ConnectMode.ext_cm_Startup, new COMAddIn(), ref custom);
             connect.OnStartupComplete(ref custom);
 
             XDocument customUI = XDocument.Parse(((IRibbonExtensibility)addIn).GetCustomUI("Microsoft.Excel.Workbook"));

@@ -13,9 +13,9 @@ using Microsoft.Office.Core;
 
 namespace Microsoft.Office.Interop.Excel
 {
-    public enum XlReferenceStyle { xlA1 = 1, xlR1C1 = -4150 }
-    public enum XlReferenceType { xlAbsolute = 1, xlAbsRowRelColumn = 2, xlRelRowAbsColumn = 3, xlRelative = 4 }
-    public enum XlCalculation { xlCalculationAutomatic = -4105, xlCalculationManual = -4135, xlCalculationSemiautomatic = 2 }
+    public enum XlReferenceStyle { xlA1 = 1 }
+    public enum XlReferenceType { xlAbsolute = 1 }
+    public enum XlCalculation { xlCalculationAutomatic = -4105, xlCalculationManual = -4135 }
 
     public delegate void AppEvents_SheetChangeEventHandler(object Sh, Range Target);
     public delegate void AppEvents_SheetSelectionChangeEventHandler(object Sh, Range Target);
@@ -420,7 +420,7 @@ namespace Microsoft.Office.Interop.Excel
         private readonly List<AddIn> addIns = new List<AddIn>();
         public AddIn Add(string Filename, object CopyFile = null)
         {
-            var addIn = new AddIn { FullName = Filename, Name = System.IO.Path.GetFileName(Filename.Replace('\\', '/')) };
+            var addIn = new AddIn { Name = System.IO.Path.GetFileName(Filename.Replace('\\', '/')) };
             addIns.Add(addIn);
             return addIn;
         }
@@ -430,7 +430,6 @@ namespace Microsoft.Office.Interop.Excel
     public class AddIn
     {
         public string Name { get; internal set; }
-        public string FullName { get; internal set; }
         public bool Installed { get; set; }
     }
 }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Microsoft.Office.Core
 {
-    public enum MsoAppLanguageID { msoLanguageIDInstall = 1, msoLanguageIDUI = 2, msoLanguageIDHelp = 3 }
+    public enum MsoAppLanguageID { msoLanguageIDUI = 2 }
 
     /// <summary>The application's languages: LanguageID[which] as Office gives it.</summary>
     public class LanguageSettings
@@ -26,21 +26,16 @@ namespace Microsoft.Office.Core
     /// <summary>The COM add-in entry that Excel keeps for a loaded add-in.</summary>
     public class COMAddIn
     {
-        public string ProgId { get; set; }
         public bool Connect { get; set; } = true;
-        public object Object { get; set; }
     }
 
     public interface IRibbonUI
     {
         void Invalidate();
-        void InvalidateControl(string ControlID);
     }
 
     public interface IRibbonControl
     {
-        string Id { get; }
-        string Tag { get; }
     }
 
     public interface IRibbonExtensibility
