@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Xml.Linq;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
@@ -28,7 +31,8 @@ namespace ValneRia.Tests
             {
                 "=VLOOKMR(E1,A1:C3,2)", "=HLOOKMR(E2,A1:C3,1)", "=VLOOKMRIF(E1,1,A1:C3,3)", "=HLOOKMRIF(E2,2,A1:C3,1)",
                 "=LOOKMRLT(E1,E2,A1:C3)", "=LOOKMRLB(E1,E2,A1:C3)", "=LOOKMRRT(E1,E2,A1:C3)", "=LOOKMRRB(E1,E2,A1:C3)",
-                "=VLOOKMR(E1,A1:C3)", "=VLOOKMR(E1,A1:C3,0)", "=VLOOKMR(E1,A1:C3,2)", "=SUM(B1:B3)"
+                "=VLOOKMR(E1,A1:C3)", "=VLOOKMR(E1,A1:C3,0)", "=VLOOKMR(E1,A1:C3,2)", "=SUM(B1:B3)",
+                "=VLOOKMRIF(E1,1,A1:C3,7,3)", "=HLOOKMRIF(E2,2,A1:C3,7,1)"
             };
             for (int i = 0; i < formulas.Length; i++)
             {
@@ -62,7 +66,12 @@ namespace ValneRia.Tests
         {
             Application xlApp = NewWorkbook();
             LOOKMR_Contents addIn = NewAddIn(xlApp);
-            var shown = Dialogs.Answer(() => addIn.MR2UP_btn_click(null), form => Dialogs.Click(form, "btnCurSht"), Dialogs.OK);
+            // Excel's version "16.0" is read the same in a locale whose decimal mark is a comma
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
+            List<string> shown;
+            try { shown = Dialogs.Answer(() => addIn.MR2UP_btn_click(null), form => Dialogs.Click(form, "btnCurSht"), Dialogs.OK); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
             Assert.Equal(new[]
             {
                 "=VLOOKUP(E1,A1:C3,2,0)",
@@ -73,12 +82,13 @@ namespace ValneRia.Tests
                 "=INDEX(A1:C3,MATCH(E1,OFFSET(A1:C3,0,0,,1),0),MATCH(E2,OFFSET(A1:C3,ROWS(A1:C3)-1,0,1,),0))",
                 "=INDEX(A1:C3,MATCH(E1,OFFSET(A1:C3,0,COLUMNS(A1:C3)-1,,1),0),MATCH(E2,OFFSET(A1:C3,0,0,1,),0))",
                 "=INDEX(A1:C3,MATCH(E1,OFFSET(A1:C3,0,COLUMNS(A1:C3)-1,,1),0),MATCH(E2,OFFSET(A1:C3,ROWS(A1:C3)-1,0,1,),0))",
-                // too few arguments, a column of 0 and an error value are left, and so are other formulas
-                "=VLOOKMR(E1,A1:C3)", "=VLOOKMR(E1,A1:C3,0)", "=VLOOKMR(E1,A1:C3,2)", "=SUM(B1:B3)"
-            }, Formulas(xlApp, 1, "G1:G12"));
+                // too few arguments, a column of 0, an error value and a later table that is no range are left, and so are other formulas
+                "=VLOOKMR(E1,A1:C3)", "=VLOOKMR(E1,A1:C3,0)", "=VLOOKMR(E1,A1:C3,2)", "=SUM(B1:B3)",
+                "=VLOOKMRIF(E1,1,A1:C3,7,3)", "=HLOOKMRIF(E2,2,A1:C3,7,1)"
+            }, Formulas(xlApp, 1, "G1:G14"));
             Assert.Equal("=VLOOKMR(A1,Sheet1!A1:C3,-1)", Formulas(xlApp, 2, "B1")[0]);
             Assert.Equal(new[] { "Selection of the transform range",
-                "Transformed|Transformation complete.\r\n\r\nTransformed : 8 / 11\r\n\r\n(The rest 3 cells were not transformed due to errors.)" }, shown);
+                "Transformed|Transformation complete.\r\n\r\nTransformed : 8 / 13\r\n\r\n(The rest 5 cells were not transformed due to errors.)" }, shown);
             Assert.Equal(XlCalculation.xlCalculationAutomatic, xlApp.Calculation);
             Assert.True(xlApp.EnableEvents);
 
@@ -105,15 +115,21 @@ namespace ValneRia.Tests
             Assert.Equal(new[] { "" }, calls);
         }
 
-        [Fact]
-        public void CSEConfirmationAsksFirstAndCancelEndsIt()
+        // Excel's calculation: the transformed array formula shows an error until it is confirmed
+        private static Application NewArrayWorkbook()
         {
             Application xlApp = NewWorkbook();
-            // Excel's calculation: the transformed array formula shows an error until it is confirmed
             xlApp.SheetChange += (sheet, cell) =>
             {
                 if (((string)cell.Formula).StartsWith("=INDEX(A1:C3,MATCH(E1,OFFSET") && !(cell.Value is int)) cell.Value = "#VALUE!";
             };
+            return xlApp;
+        }
+
+        [Fact]
+        public void CSEConfirmationAsksFirstAndCancelEndsIt()
+        {
+            Application xlApp = NewArrayWorkbook();
             LOOKMR_Contents addIn = NewAddIn(xlApp);
             var shown = Dialogs.Answer(() => addIn.MR2UP_btn_click(null), form => Dialogs.Click(form, "btnCurSht"), Dialogs.OK, Dialogs.Cancel);
             Assert.Equal(3, shown.Count);
@@ -121,6 +137,22 @@ namespace ValneRia.Tests
             Assert.Null(LOOKMR_FormulaConverter.UndoRedo);
             Assert.Equal(XlCalculation.xlCalculationAutomatic, xlApp.Calculation);
             Assert.True(xlApp.EnableEvents);
+
+            // on OK the progress shows; another window in front brings the stop dialog on Excel's own thread
+            xlApp = NewArrayWorkbook();
+            addIn = NewAddIn(xlApp);
+            int excelThread = Environment.CurrentManagedThreadId, stopThread = 0;
+            shown = Dialogs.Answer(() =>
+            {
+                addIn.MR2UP_btn_click(null);
+                while (addIn.sendCSE.ConfirmProcessNeeded) System.Windows.Forms.Application.DoEvents();
+            }, form => Dialogs.Click(form, "btnCurSht"), Dialogs.OK, Dialogs.OK,
+                stop => { stopThread = Environment.CurrentManagedThreadId; Dialogs.Cancel(stop); }, Dialogs.OK);
+            Assert.Equal(new[] { "Confirmation interrupted|The cell being confirmed was left. Do you want to continue the confirmation?",
+                "Interrupted|Confirmation processing was canceled." }, shown.Skip(3));
+            Assert.Equal(excelThread, stopThread);
+            Assert.Null(LOOKMR_FormulaConverter.UndoRedo);
+            Assert.Equal(XlCalculation.xlCalculationAutomatic, xlApp.Calculation);
         }
 
         private class RibbonControl : IRibbonControl

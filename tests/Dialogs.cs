@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ValneRia.Tests
 {
-    /// <summary>Answers the dialogs that a call opens, in the order they appear, and records what each showed.</summary>
+    /// <summary>Answers the (modal) dialogs that a call opens, in the order they appear, and records what each showed.</summary>
     internal static class Dialogs
     {
         internal static readonly Action<Form> OK = form => Click(form, "OK_Btn");
@@ -28,7 +28,7 @@ namespace ValneRia.Tests
             var timer = new Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
-                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && !seen.Contains(f));
+                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Modal && !seen.Contains(f));
                 if (form == null) return;
                 seen.Add(form);
                 string record = form.Text;

@@ -17,6 +17,7 @@ namespace ValneRia.Tests
         private static readonly string Reports = Path.Combine(Path.GetTempPath(), "lookmr-reports-" + Guid.NewGuid().ToString("N"));
         private static readonly string Installed = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "/AppData/Local/Programs/Program Files/LOOKMR/LOOKMR.dll";
         private const string AppPaths = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\excel.exe";
+        private const string Extensions = @"Software\Microsoft\Windows\CurrentVersion\Extensions";
 
         // Windows' %temp%, msiexec on the PATH, the report server and Excel registered, as on a user's machine
         static InstallerTests()
@@ -75,8 +76,17 @@ namespace ValneRia.Tests
                 Registry.LocalMachine.DeleteSubKeyTree(AppPaths, false);
                 typeof(ExcelInf).GetField("_ExcelVersionNum", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
                 Assert.Equal("ErrorDetectPath", Assert.Throws<Exception>(() => ExcelInf.ExcelVersionNum).Message);
+
+                // without App Paths, the path that opens .xls files, with its extension mark
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Extensions))
+                    key.SetValue("xls", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EXCEL.exe") + " ^.xls");
+                Assert.Equal("16", ExcelInf.ExcelVersionNum);
             }
-            finally { RegisterExcel(); }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(Extensions, false);
+                RegisterExcel();
+            }
             Assert.Equal("16", ExcelInf.ExcelVersionNum);
             Assert.Equal("x64", ExcelInf.ExcelPlatform);
 

@@ -26,9 +26,9 @@ namespace ValneRia.Tests
             Assert.Null(obj.a.n);
             Assert.Null(JSON.Parse("{not json"));
 
-            var nested = (IDictionary<string, object>)JSON.ExpandoToIDictionary(
-                JSON.Parse("{\"m\":{\"k\":2}}"), typeof(IDictionary<string, IDictionary<string, int>>));
-            Assert.Equal(2, ((IDictionary<string, object>)nested["m"])["k"]);
+            var nested = (IDictionary<string, IDictionary<int, int>>)JSON.ExpandoToIDictionary(
+                JSON.Parse("{\"m\":{\"1\":2}}"), typeof(IDictionary<string, IDictionary<int, int>>));
+            Assert.Equal(2, nested["m"][1]);
             Assert.Null(JSON.ExpandoToIDictionary(new ExpandoObject(), typeof(List<string>)));
         }
 
@@ -74,6 +74,9 @@ namespace ValneRia.Tests
             Assert.Equal("#N/A", Xl_DotNetTools.EvaluateWithCell("=C2", ref cell));
             Assert.Equal("", Xl_DotNetTools.EvaluateWithCell("D9", ref cell));
             Assert.Equal("-2", Xl_DotNetTools.EvaluateWithCell("-2", ref cell));
+            // TRUE/FALSE and error values come back as text too
+            Assert.Equal("True", Xl_DotNetTools.EvaluateWithCell("TRUE", ref cell));
+            Assert.Equal(ErrorValues.Name.ToString(), Xl_DotNetTools.EvaluateWithCell("NOSUCH(1)", ref cell));
 
             object single = sheet.Evaluate("$B$2"), table = sheet.Evaluate("B2:C5"), row = sheet.Evaluate("B2:C2"),
                 number = sheet.Evaluate("7"), text = sheet.Evaluate("\"x\""), error = sheet.Evaluate("NOSUCH(1)");

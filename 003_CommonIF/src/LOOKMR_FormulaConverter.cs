@@ -247,11 +247,12 @@ namespace ValneRia
 
                                     if (sFormulaTe != tarFormulaStrings[i])
                                     {
+                                        bool undoFormulaArray = formulaCells[i].HasArray;
                                         try
                                         {
                                             SetFormulaToCell(ref xlApp, formulaCells[i], sFormulaTe);
                                         }
-                                        catch (System.Runtime.InteropServices.COMException) { break; }
+                                        catch (System.Runtime.InteropServices.COMException) { Xl_DotNetTools.ReleaseOfficeObject(formulaCells[i]); continue; }
 
                                         exchedCellCnt++;
 
@@ -260,7 +261,7 @@ namespace ValneRia
                                         UndoRedo[exchedCellCnt - 1].Range = formulaCells[i];
 
                                         UndoRedo[exchedCellCnt - 1].UndoStr = tarFormulaStrings[i];
-                                        UndoRedo[exchedCellCnt - 1].UndoFormulaArray = formulaCells[i].HasArray;
+                                        UndoRedo[exchedCellCnt - 1].UndoFormulaArray = undoFormulaArray;
 
                                         UndoRedo[exchedCellCnt - 1].RedoStr = sFormulaTe;
                                         UndoRedo[exchedCellCnt - 1].RedoFormulaArray = isArrayFormula;
@@ -306,7 +307,16 @@ namespace ValneRia
                     MsgResultString(exchedCellCnt, tarFCsCnt);
                 }
             }
-            catch { return -1; }
+            catch (Exception e)
+            {
+                CommonForm f = new CommonForm();
+                f.Text = LOOKMR_Contents.xl_DotNetTools.UnknownErrMessage("title");
+                f.Label.Text = LOOKMR_Contents.xl_DotNetTools.UnknownErrMessage() + "\r\n" + e.Message;
+                f.Cancel_Btn.Visible = false;
+                f.ShowDialog();
+                f.Dispose();
+                return -1;
+            }
             finally { pxlApp.RMV(); }
 
             if (has_array) { return 1; } else return 0;
@@ -363,7 +373,7 @@ namespace ValneRia
         #region "数式をセルに入力（バージョンによって関数を変える）"
         internal void SetFormulaToCell(ref Application xlApp, Microsoft.Office.Interop.Excel.Range formulaCell, in string formulaString)
         {
-            if (double.Parse(xlApp.Version) >= 16)
+            if (double.Parse(xlApp.Version, System.Globalization.CultureInfo.InvariantCulture) >= 16)
             {
                 try
                 {
@@ -388,7 +398,7 @@ namespace ValneRia
             int rCnt = dataRange.Rows.Count;
             int cCnt = dataRange.Columns.Count;
 
-            double xlVer = double.Parse(xlApp.Version);
+            double xlVer = double.Parse(xlApp.Version, System.Globalization.CultureInfo.InvariantCulture);
 
             Microsoft.Office.Interop.Excel.XlReferenceStyle rStyle = xlApp.ReferenceStyle; //参照方法を記録
 
@@ -496,7 +506,8 @@ namespace ValneRia
         {
             for (int i = 0; i < UndoRedo.GetLength(0); i++)
             {
-                UndoRedo[i].Range.Formula = UndoRedo[i].UndoStr;
+                if (UndoRedo[i].UndoFormulaArray) { UndoRedo[i].Range.FormulaArray = UndoRedo[i].UndoStr; }
+                else { UndoRedo[i].Range.Formula = UndoRedo[i].UndoStr; }
             }
         }
         #endregion
@@ -507,7 +518,8 @@ namespace ValneRia
         {
             for (int i = 0; i < UndoRedo.GetLength(0); i++)
             {
-                UndoRedo[i].Range.Formula = UndoRedo[i].RedoStr;
+                if (UndoRedo[i].RedoFormulaArray) { UndoRedo[i].Range.FormulaArray = UndoRedo[i].RedoStr; }
+                else { UndoRedo[i].Range.Formula = UndoRedo[i].RedoStr; }
             }
         }
         #endregion
@@ -893,7 +905,12 @@ namespace ValneRia
                                 //次に配置されている検索で初当たりになった行を数値で格納
                                 for (; i < strA_Length - 1; i++)
                                 {
-                                    if (!(obj is Microsoft.Office.Interop.Excel.Range)) return "";
+                                    var table = sheet.Evaluate(strA[i]);
+                                    try
+                                    {
+                                        if (!(table is Microsoft.Office.Interop.Excel.Range)) return "";
+                                    }
+                                    finally { Xl_DotNetTools.ReleaseOfficeObject(table); }
 
                                     strtInV += 1;
                                 }
@@ -1040,7 +1057,12 @@ namespace ValneRia
                                 //次に配置されている検索で初当たりになった行を数値で格納
                                 for (; i < strA_Length - 1; i++)
                                 {
-                                    if (!(obj is Microsoft.Office.Interop.Excel.Range)) return "";
+                                    var table = sheet.Evaluate(strA[i]);
+                                    try
+                                    {
+                                        if (!(table is Microsoft.Office.Interop.Excel.Range)) return "";
+                                    }
+                                    finally { Xl_DotNetTools.ReleaseOfficeObject(table); }
 
                                     strtInV += 1;
                                 }

@@ -54,7 +54,7 @@ namespace ExcelHost
         // IRibbonUI: read the buttons again from their callbacks
         public new void Invalidate()
         {
-            ribbon.Controls.Clear();
+            while (ribbon.Controls.Count > 0) ribbon.Controls[0].Dispose();
             bool enabled = (bool?)Call(Attr(menu, "getEnabled")) ?? true;
             ribbon.Controls.Add(new Label { Text = (string)Call(Attr(menu, "getLabel")), Image = Picture(menu), ImageAlign = ContentAlignment.MiddleLeft, TextAlign = ContentAlignment.MiddleRight, Width = 100, Height = 40 });
             foreach (XElement b in buttons)

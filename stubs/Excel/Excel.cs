@@ -367,6 +367,7 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         public dynamic Formula2 { get { return Formula; } set { Formula = value; } }
+        public dynamic FormulaArray { get { return Formula; } set { Formula = value; } }
         public dynamic FormulaR1C1 { get { return Formula; } set { Formula = value; } }
         public dynamic Formula2R1C1 { get { return Formula; } set { Formula = value; } }
         public bool HasFormula => AllCells().All(c => c.Formula != null);

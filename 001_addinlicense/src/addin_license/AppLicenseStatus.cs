@@ -246,6 +246,7 @@ namespace ValneRia
                             sDomain = sDomain.Replace("\0", "");
                             using (Process.Start(sDomain + DownloadUrl)) { };
                         }
+                        return;
                     }
                     using (Process.Start(FilePath.ToString())) { return; };
                 }

@@ -77,7 +77,9 @@ namespace ValneRia
         internal stdole.IPictureDisp LoadIcon(Office.IRibbonControl control, [CallerMemberName] string callerMemberName = null)
         {
             Bitmap bitmap = resourceUtil.GetResourceBitmap(callerMemberName + ".png");
-            return bitmap == null ? null : new PictureDisp(bitmap);
+            if (bitmap == null) return null;
+            try { return PictureConverter.ToPictureDisp(bitmap); }
+            catch (NotImplementedException) { return new PictureDisp(bitmap); }
         }
 
         /// <summary>ブックが開かれているときメニューを有効にする。</summary>
@@ -111,6 +113,13 @@ namespace ValneRia
         private string Message(string place)
         {
             return xl_DotNetTools.GetLanguageMessage(ribbonTexts, new List<string> { "Place_Ask", place });
+        }
+
+        /// <summary>リボンに渡す画像（GDI ビットマップの IPictureDisp）を AxHost で作る。</summary>
+        private class PictureConverter : AxHost
+        {
+            private PictureConverter() : base("") { }
+            internal static stdole.IPictureDisp ToPictureDisp(Image image) => (stdole.IPictureDisp)GetIPictureDispFromPicture(image);
         }
 
         /// <summary>

@@ -176,7 +176,7 @@ namespace ValneRia
         {
             try
             {
-                Task.Run(() => DisconnectXll());
+                DisconnectXll();
                 appLicenseStatus.CloseLicenseRegistryWindow();
                 ribbonSetting.OnRibbonUnload();
             }
@@ -283,6 +283,7 @@ namespace ValneRia
                 finally
                 {
                     Xl_DotNetTools.ReleaseOfficeObject(xll);
+                    xll = null;
                 }
             }
         }
@@ -313,73 +314,85 @@ namespace ValneRia
 
         public stdole.IPictureDisp LOOKMR_App_icon(Office.IRibbonControl control)
         {
+            stdole.IPictureDisp icon = ribbonSetting.LoadIcon(control);
             Xl_DotNetTools.ReleaseOfficeObject(control);
-            return ribbonSetting.LoadIcon(control);
+            return icon;
         }
         public stdole.IPictureDisp MR2UP_btn_icon(Office.IRibbonControl control)
         {
+            stdole.IPictureDisp icon = ribbonSetting.LoadIcon(control);
             Xl_DotNetTools.ReleaseOfficeObject(control);
-            return ribbonSetting.LoadIcon(control);
+            return icon;
         }
 
         public string LOOKMR_menu_label(Office.IRibbonControl control)
         {
+            string text = ribbonSetting.LoadLabelText(control);
             Xl_DotNetTools.ReleaseOfficeObject(control);
-            return ribbonSetting.LoadLabelText(control);
+            return text;
         }
 
         public string MR2UP_btn_label(Office.IRibbonControl control)
         {
+            string text = ribbonSetting.LoadLabelText(control);
             Xl_DotNetTools.ReleaseOfficeObject(control);
-            return ribbonSetting.LoadLabelText(control);
+            return text;
         }
 
         public string LOOKMR_activation_label(Office.IRibbonControl control)
         {
+            string text = ribbonSetting.LoadLabelText(control);
             Xl_DotNetTools.ReleaseOfficeObject(control);
-            return ribbonSetting.LoadLabelText(control);
+            return text;
         }
 
         public string LOOKMR_url_label(Office.IRibbonControl control)
         {
+            string text = ribbonSetting.LoadLabelText(control);
             Xl_DotNetTools.ReleaseOfficeObject(control);
-            return ribbonSetting.LoadLabelText(control);
+            return text;
         }
 
         public string LOOKMR_menu_supertip(Office.IRibbonControl control)
         {
+            string text = ribbonSetting.LoadLabelText(control);
             Xl_DotNetTools.ReleaseOfficeObject(control);
-            return ribbonSetting.LoadLabelText(control);
+            return text;
         }
 
         public string MR2UP_btn_supertip(Office.IRibbonControl control)
         {
+            string text = ribbonSetting.LoadLabelText(control);
             Xl_DotNetTools.ReleaseOfficeObject(control);
-            return ribbonSetting.LoadLabelText(control);
+            return text;
         }
 
         public string LOOKMR_activation_supertip(Office.IRibbonControl control)
         {
+            string text = ribbonSetting.LoadLabelText(control);
             Xl_DotNetTools.ReleaseOfficeObject(control);
-            return ribbonSetting.LoadLabelText(control);
+            return text;
         }
 
         public string LOOKMR_url_supertip(Office.IRibbonControl control)
         {
+            string text = ribbonSetting.LoadLabelText(control);
             Xl_DotNetTools.ReleaseOfficeObject(control);
-            return ribbonSetting.LoadLabelText(control);
+            return text;
         }
 
         public string LOOKMR_launcher_screentip(Office.IRibbonControl control)
         {
+            string text = ribbonSetting.LoadLabelText(control);
             Xl_DotNetTools.ReleaseOfficeObject(control);
-            return ribbonSetting.LoadLabelText(control);
+            return text;
         }
 
         public string LOOKMR_launcher_supertip(Office.IRibbonControl control)
         {
+            string text = ribbonSetting.LoadLabelText(control);
             Xl_DotNetTools.ReleaseOfficeObject(control);
-            return ribbonSetting.LoadLabelText(control);
+            return text;
         }
 
         public bool EnableAddInMenu(Office.IRibbonControl control)

@@ -91,6 +91,7 @@ namespace ExcelAddinInstaller
             Graphics g = Graphics.FromImage(newShieldBmp);
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             g.DrawImage(working, 0, 0, workSize, workSize);
+            g.Dispose();
             ShieldIconChange();
             CenterToScreen();
         }

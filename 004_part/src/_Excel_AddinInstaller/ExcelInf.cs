@@ -61,7 +61,7 @@ namespace ExcelAddinInstaller
 
                 if (exeInf != null)
                 {
-                    return (string)exeInf.GetValue("xls");
+                    return ((string)exeInf.GetValue("xls")).Split('^')[0].Trim();   // "path ^.xls"
                 }
 
                 throw new Exception(ExcelInf.Error.ErrorDetectPath);

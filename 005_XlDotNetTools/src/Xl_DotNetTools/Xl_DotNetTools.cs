@@ -303,8 +303,8 @@ namespace ValneRia
             {
                 if (sheets[sheetNo] is Worksheet worksheetObj)
                 {
-                    Array.Resize(ref worksheets, sheetNo);
-                    worksheets[sheetNo - 1] = worksheetObj;
+                    Array.Resize(ref worksheets, worksheets.Length + 1);
+                    worksheets[worksheets.Length - 1] = worksheetObj;
                 }
                 else    // other objects are in Sheets collection.
                     ReleaseOfficeObject(sheets[sheetNo]);
@@ -392,6 +392,10 @@ namespace ValneRia
             else if (UnknownObj is string)
             {
                 return UnknownObj.ToString();
+            }
+            else if (UnknownObj is bool || UnknownObj is int)   // TRUE/FALSE or an error value
+            {
+                return UnknownObj;
             }
             else if (UnknownObj.GetType().IsArray)
             {

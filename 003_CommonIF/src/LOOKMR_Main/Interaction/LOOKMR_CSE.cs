@@ -110,6 +110,7 @@ namespace ValneRia{
                         return false;
                     }
                     formsControler=new LOOKMR_ConvertFormsManager();
+                    ConfirmProcessNeeded=true;
                     formsControler.ShowCSEform();
                     formsControler.RefreshCSEform(nDone,nFArraySize);
                     dynamic xlSheet=xlApp.ActiveSheet;
@@ -123,7 +124,6 @@ namespace ValneRia{
                         Xl_DotNetTools.ReleaseOfficeObject(xlSheet,nameof(BuildUpComfirmProcess));
                     }
                     EnableCheckEvent(true);
-                    ConfirmProcessNeeded=true;
                     CallConfirm(null,null);
                     return true;
                 }
@@ -157,7 +157,7 @@ namespace ValneRia{
                     CleanUpConfirmProcess(1);
                 }
             }catch(Exception){
-                CleanUpConfirmProcess(2);
+                CleanUpConfirmProcess(3);
             }finally{
                 Xl_DotNetTools.ReleaseOfficeObject(Sh,nameof(CallConfirm));
                 Xl_DotNetTools.ReleaseOfficeObject(EventCell,nameof(CallConfirm));
@@ -257,15 +257,17 @@ namespace ValneRia{
                     nDone=lastDone;
                     curIndex=lastIndex;
                     dynamic xlSheet=TargetCell.Worksheet;
+                    bool selected=false;
                     try{
                         xlSheet.Select();
                         TargetCell.Select();
+                        selected=true;
                     }catch(Exception){}
                     try{
                         Xl_DotNetTools.ReleaseOfficeObject(xlSheet,nameof(ShowCSEstop));
                     }catch(Exception){}
                     DialogStatus=DialogInactive;
-                    SendKeys.SendWait("{F2}^+~");
+                    if(selected){SendKeys.SendWait("{F2}^+~");}else{CleanUpConfirmProcess(3);}
                 }else{
                     Microsoft.VisualBasic.Interaction.AppActivate(xlTitle);
                     SendKeys.SendWait("{ESC}");
@@ -276,12 +278,16 @@ namespace ValneRia{
 
         internal void StartWndCheckLoop(int intervalTime){
             KeepChecking=true;
-            if(loopTask==null){
+            if(loopTask==null||loopTask.IsCompleted){
+                //ウィンドウチェックは Excel のスレッドで行う(終了後に届いたものは行わない)
+                var xlThread=new Control();
+                _=xlThread.Handle;
                 loopTask=Task.Factory.StartNew(()=>{
                     while(KeepChecking){
-                        ActiveWindowCheck();
+                        xlThread.Invoke((Action)(()=>{if(KeepChecking){ActiveWindowCheck();}}));
                         Thread.Sleep(intervalTime);
                     }
+                    xlThread.BeginInvoke((Action)xlThread.Dispose);
                 });
             }
         }

@@ -26,8 +26,9 @@ namespace ValneRia
             return StartParse(tempDic);
         }
 
-        private static ExpandoObject StartParse(Dictionary<string, JsonElement>? tempDic)
+        private static ExpandoObject? StartParse(Dictionary<string, JsonElement>? tempDic)
         {
+            if (tempDic == null) return null;
             ExpandoObject obj = new ExpandoObject();
             foreach (var pair in tempDic)
             {
@@ -74,7 +75,8 @@ namespace ValneRia
             object? dic = parseObject.Select(ePair => !(tValueType.IsGenericType && tValueType.GetGenericTypeDefinition() == typeof(IDictionary<,>)) ?
                 new { key = ePair.Key, value = (object)System.Convert.ChangeType(ePair.Value, tValueType) } :
                 new { key = ePair.Key, value = ApplyValueType((ExpandoObject)ePair.Value, tValueType) })
-                .ToDictionary(a => a.key, a=>a.value);
+                .Aggregate((System.Collections.IDictionary)System.Activator.CreateInstance(typeof(Dictionary<,>).MakeGenericType(args)),
+                    (d, a) => { d.Add(System.Convert.ChangeType(a.key, args[0]), a.value); return d; });
 
             return dic;
         }

@@ -64,6 +64,7 @@ namespace ValneRia
             }
 
             System.Drawing.Icon icon = new System.Drawing.Icon(stream);
+            stream.Dispose();
             if (icon != null)
             {
                 return icon;

@@ -130,7 +130,7 @@ namespace ExcelAddinInstaller
                 return System.Threading.Tasks.Task.Run
                 (() =>
                     {
-                        string logData = new System.IO.StreamReader(LogFilePath).ReadToEnd();
+                        string logData = System.IO.File.ReadAllText(LogFilePath);
                         string logName = Regex.Replace(LogFilePath, @"^.*(\\|\/)(\.\.)?", "");
 
 
