@@ -17,6 +17,7 @@ namespace ValneRia.Tests
         private static readonly string Reports = Path.Combine(Path.GetTempPath(), "lookmr-reports-" + Guid.NewGuid().ToString("N"));
         private static readonly string Installed = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "/AppData/Local/Programs/Program Files/LOOKMR/LOOKMR.dll";
         private const string AppPaths = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\excel.exe";
+        private static readonly string ExcelExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EXCEL.exe");
         private const string Extensions = @"Software\Microsoft\Windows\CurrentVersion\Extensions";
 
         // Windows' %temp%, msiexec on the PATH, the report server and Excel registered, as on a user's machine
@@ -38,7 +39,7 @@ namespace ValneRia.Tests
         private static void RegisterExcel()
         {
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(AppPaths))
-                key.SetValue("", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EXCEL.exe"));
+                key.SetValue("", ExcelExe);
         }
 
         private static readonly Action<Form> Yes = form => form.DialogResult = DialogResult.Yes;
@@ -79,7 +80,7 @@ namespace ValneRia.Tests
 
                 // without App Paths, the path that opens .xls files, with its extension mark
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Extensions))
-                    key.SetValue("xls", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EXCEL.exe") + " ^.xls");
+                    key.SetValue("xls", ExcelExe + " ^.xls");
                 Assert.Equal("16", ExcelInf.ExcelVersionNum);
             }
             finally
