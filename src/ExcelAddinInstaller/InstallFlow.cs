@@ -12,7 +12,7 @@ namespace ExcelAddinInstaller
         internal static readonly string AppID = "LOOKMR";
 
         // インストールログの送信先（LOOKMR_REPORT_SERVER、既定はこのマシン）
-        internal static readonly string reportSever
+        internal static readonly string reportServer
             = Environment.GetEnvironmentVariable("LOOKMR_REPORT_SERVER") ?? "http://127.0.0.1:8081/";
 
         // 引数: install / uninstall, INSTALLMSI=x86_Setup / x64_Setup, perMachine / perUser

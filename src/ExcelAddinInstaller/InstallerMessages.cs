@@ -39,7 +39,7 @@ namespace ExcelAddinInstaller
         static string _ErrorChangePrivilegeCaption = null;
         static string _ErrorChangePrivilegeText = null;
 
-        static string _ErrorUnknownCpation = null;
+        static string _ErrorUnknownCaption = null;
         static string _ErrorUnknownText = null;
 
         static string _ErrorDetectPathCaption = null;
@@ -153,7 +153,7 @@ namespace ExcelAddinInstaller
                                 System.Net.SecurityProtocolType.Tls12;
 
                             client = new HttpClient();
-                            client.PostAsync(InstallFlow.reportSever, contents).Wait();
+                            client.PostAsync(InstallFlow.reportServer, contents).Wait();
                         }
                         finally
                         {
@@ -216,7 +216,7 @@ namespace ExcelAddinInstaller
         public static string ErrorRemoveFirstText     { get { return (_ErrorRemoveFirstText     == null) ? SetInstallerMsg() : _ErrorRemoveFirstText;    } }
         public static string ErrorChangePrivilegeCaption { get { return (_ErrorChangePrivilegeCaption == null) ? SetInstallerMsg() : _ErrorChangePrivilegeCaption; } }
         public static string ErrorChangePrivilegeText { get { return (_ErrorChangePrivilegeText == null) ? SetInstallerMsg() : _ErrorChangePrivilegeText; } }
-        public static string ErrorUnknownCpation      { get { return (_ErrorUnknownCpation      == null) ? SetInstallerMsg() : _ErrorUnknownCpation;     } }
+        public static string ErrorUnknownCaption      { get { return (_ErrorUnknownCaption      == null) ? SetInstallerMsg() : _ErrorUnknownCaption;     } }
         public static string ErrorUnknownText         { get { return (_ErrorUnknownText         == null) ? SetInstallerMsg() : _ErrorUnknownText;        } }
         public static string ErrorDetectPathCaption   { get { return (_ErrorDetectPathCaption   == null) ? SetInstallerMsg() : _ErrorDetectPathCaption;  } }
         public static string ErrorDetectPathText      { get { return (_ErrorDetectPathText      == null) ? SetInstallerMsg() : _ErrorDetectPathText;     } }
@@ -270,7 +270,7 @@ namespace ExcelAddinInstaller
             _ErrorChangePrivilegeCaption = "起動時エラー";
             _ErrorChangePrivilegeText   = "インストーラーの実行権限を変更することが出来ませんでした。インストーラーを{0}として実行してください。";
 
-            _ErrorUnknownCpation        = "インストール失敗";
+            _ErrorUnknownCaption        = "インストール失敗";
             _ErrorUnknownText           = "インストール中に予期しないエラーが発生しました。このエラーが繰り返し発生する場合は、アプリケーション開発者にご連絡ください。";
 
             _ErrorDetectPathCaption     = "Excel検出失敗";
@@ -322,7 +322,7 @@ namespace ExcelAddinInstaller
             _ErrorChangePrivilegeCaption = "Start-up Error";
             _ErrorChangePrivilegeText   = "The execute privilege of the installer could not be changed. Please execute the installer as {0}.";
 
-            _ErrorUnknownCpation        = "Installation failure";
+            _ErrorUnknownCaption        = "Installation failure";
             _ErrorUnknownText           = "An unexpected error occurred during the installation. If this error occurs repeatedly, please contact the application developer.";
 
             _ErrorDetectPathCaption     = "Excel detection failed";

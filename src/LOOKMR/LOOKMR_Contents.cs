@@ -431,7 +431,7 @@ namespace ValneRia
             {
                 sendCSE = new LOOKMR_CSE_Sender();
                 // Check confirmation from user
-                if (!sendCSE.BuildUpComfirmProcess(xlApp))
+                if (!sendCSE.BuildUpConfirmProcess(xlApp))
                 {
                     // Not allowed to continue
                     sendCSE.CleanUpConfirmProcess(3);

@@ -168,11 +168,11 @@ namespace ValneRia
                             {
                                 case 1:         // 選択シート
                                     {
-                                        Microsoft.Office.Interop.Excel.Window aa = xlApp.ActiveWindow;
+                                        Microsoft.Office.Interop.Excel.Window activeWindow = xlApp.ActiveWindow;
 
-                                        targetSheets = aa.SelectedSheets;
+                                        targetSheets = activeWindow.SelectedSheets;
 
-                                        Xl_DotNetTools.ReleaseOfficeObject(aa);
+                                        Xl_DotNetTools.ReleaseOfficeObject(activeWindow);
                                         break;
                                     }
                                 case 2:     //全シート
@@ -317,7 +317,7 @@ namespace ValneRia
                 f.Dispose();
                 return -1;
             }
-            finally { pxlApp.RMV(); }
+            finally { pxlApp.Restore(); }
 
             if (has_array) { return 1; } else return 0;
         }

@@ -97,7 +97,7 @@ namespace xl_SetForRun
             GC.SuppressFinalize(this);
         }
 
-        public void RMV()
+        public void Restore()
         {
             Dispose(false);
         }

@@ -31,10 +31,10 @@ namespace ValneRia
             lbAnnotation1.Font = Font;
             lbAnnotation2.Font = Font;
 
-            var activateWindow = LOOKMR_Contents.xlApp.ActiveWindow;
-            var selectedSheets = activateWindow.SelectedSheets;
+            var activeWindow = LOOKMR_Contents.xlApp.ActiveWindow;
+            var selectedSheets = activeWindow.SelectedSheets;
             var nSheets        = selectedSheets.Count;
-            Xl_DotNetTools.ReleaseOfficeObject(activateWindow);
+            Xl_DotNetTools.ReleaseOfficeObject(activeWindow);
             Xl_DotNetTools.ReleaseOfficeObject(selectedSheets);
 
             if (LOOKMR_Contents.LanguageID_UI == 1041)  //1041:日本語

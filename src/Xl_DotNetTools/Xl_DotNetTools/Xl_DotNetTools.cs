@@ -205,7 +205,7 @@ namespace ValneRia
         /// </typeparam>
         /// <param name="xlObject"></param>
         /// <returns></returns>
-        internal static int CountExcelObject<T>(IEnumerable<T> xlObject)
+        internal static int ReleaseExcelObjects<T>(IEnumerable<T> xlObject)
         {
             if ((typeof(T).Namespace != "Microsoft.Office.Interop.Excel")) return -1;
 

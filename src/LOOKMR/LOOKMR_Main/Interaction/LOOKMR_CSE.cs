@@ -22,7 +22,7 @@ namespace ValneRia{
 
         private Excel.Application xlApp;
         private Xl_SFR xlsetForRun;
-        private LOOKMR_ConvertFormsManager formsControler;
+        private LOOKMR_ConvertFormsManager formsController;
 
         private StringBuilder xlwT=new StringBuilder(254);
         private IntPtr hwnd;
@@ -76,7 +76,7 @@ namespace ValneRia{
             Justification="Unknown exception against external process")]
         [SuppressMessage("Usage","CC0021:Use nameof to get name of type or object property",
             Justification="Debugging purpose only.")]
-        internal bool BuildUpComfirmProcess(Excel.Application refxlApp){
+        internal bool BuildUpConfirmProcess(Excel.Application refxlApp){
             try{
                 if(LOOKMR_FormulaConverter.UndoRedo!=null){
                     nFArray=new int[0];
@@ -93,7 +93,7 @@ namespace ValneRia{
                                 Array.Resize(ref nFArray,nFArraySize);
                                 nFArray[nFArraySize-1]=i;
                             }
-                            Xl_DotNetTools.ReleaseOfficeObject(nFormula,nameof(BuildUpComfirmProcess));
+                            Xl_DotNetTools.ReleaseOfficeObject(nFormula,nameof(BuildUpConfirmProcess));
                         }
                         i++;
                     }
@@ -106,13 +106,13 @@ namespace ValneRia{
                     xlApp.ScreenUpdating=true;
                     if(LOOKMR_ConvertFormsManager.CautionMsgBeforeConfirm()==DialogResult.Cancel){
                         LOOKMR_FormulaConverter.UndoRedoDispose();
-                        xlsetForRun.RMV();
+                        xlsetForRun.Restore();
                         return false;
                     }
-                    formsControler=new LOOKMR_ConvertFormsManager();
+                    formsController=new LOOKMR_ConvertFormsManager();
                     ConfirmProcessNeeded=true;
-                    formsControler.ShowCSEform();
-                    formsControler.RefreshCSEform(nDone,nFArraySize);
+                    formsController.ShowCSEform();
+                    formsController.RefreshCSEform(nDone,nFArraySize);
                     dynamic xlSheet=xlApp.ActiveSheet;
                     try{
                         xlSheet.Select();
@@ -121,7 +121,7 @@ namespace ValneRia{
                         xlTitle=xlwT.ToString();
                         Microsoft.VisualBasic.Interaction.AppActivate(xlTitle);
                     }finally{
-                        Xl_DotNetTools.ReleaseOfficeObject(xlSheet,nameof(BuildUpComfirmProcess));
+                        Xl_DotNetTools.ReleaseOfficeObject(xlSheet,nameof(BuildUpConfirmProcess));
                     }
                     EnableCheckEvent(true);
                     CallConfirm(null,null);
@@ -151,7 +151,7 @@ namespace ValneRia{
                 }
                 //配列数式の確定処理
                 if(ConfirmFormulaArray()==false){
-                    formsControler.RefreshCSEform(nDone,nFArraySize);
+                    formsController.RefreshCSEform(nDone,nFArraySize);
                 }else{
                     //完了したら終了処理
                     CleanUpConfirmProcess(1);
@@ -223,9 +223,9 @@ namespace ValneRia{
         internal void CleanUpConfirmProcess(int FinalizeReason=0){
             if(!ConfirmProcessNeeded){return;}
             EnableCheckEvent(false);
-            xlsetForRun.RMV();
+            xlsetForRun.Restore();
             LOOKMR_FormulaConverter.UndoRedoDispose();
-            formsControler.DisposeCSEform();
+            formsController.DisposeCSEform();
             if(FinalizeReason!=0){
                 string CmpMsg;
                 string CmpText;
@@ -249,10 +249,10 @@ namespace ValneRia{
 
         internal void ShowCSEstop(){
             if(Interlocked.CompareExchange(ref DialogStatus,DialogActive,DialogInactive)==0){
-                formsControler.HideProgressShowDiarog();
+                formsController.HideProgressShowDialog();
                 if(LOOKMR_Form_CSE_Stop.CSE_Continue){
-                    formsControler.ShowCSEform();
-                    formsControler.RefreshCSEform(nDone,nFArraySize);
+                    formsController.ShowCSEform();
+                    formsController.RefreshCSEform(nDone,nFArraySize);
                     Microsoft.VisualBasic.Interaction.AppActivate(xlTitle);
                     nDone=lastDone;
                     curIndex=lastIndex;

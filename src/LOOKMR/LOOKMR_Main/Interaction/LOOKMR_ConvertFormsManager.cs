@@ -59,7 +59,7 @@ namespace ValneRia
         }
 
         /// <summary>進捗画面を隠し、続行か中止かを尋ねる。</summary>
-        internal void HideProgressShowDiarog()
+        internal void HideProgressShowDialog()
         {
             progressForm?.Hide();
             using (LOOKMR_Form_CSE_Stop stopForm = new LOOKMR_Form_CSE_Stop())
