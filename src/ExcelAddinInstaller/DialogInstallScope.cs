@@ -28,7 +28,7 @@ namespace ExcelAddinInstaller
             asUser.Text = TextMsg.asUser;
             asUserDetail.Text = TextMsg.asUserDetail;
 
-            // Define Markin
+            // Define Margin
             int mh = 15;
 
             // Resize to width
@@ -37,11 +37,11 @@ namespace ExcelAddinInstaller
 
             int cw = ClientSize.Width - 2 * mh;
 
-            // A. Ask
+            // Ask
             askInstallScope.Top = mh;
             askInstallScope.Left = mh;
             int upper = askInstallScope.Bottom;
-            // B-1. AsAdmin
+            // AsAdmin
             asAdmin.Top = upper + 2 * mh;
             asAdmin.Left = mh;
             upper = asAdmin.Bottom;
@@ -51,11 +51,11 @@ namespace ExcelAddinInstaller
                 asAdminDetail.Width = cw;
                 asAdminDetail.Height = 2 * asAdminDetail.Height;
             }
-            // B-2. AsAdmin
+            // AsAdminDetail
             asAdminDetail.Top = upper;
             asAdminDetail.Left = 2 * mh;
             upper = asAdminDetail.Bottom;
-            // C-1. AsUser
+            // AsUser
             asUser.Top = upper + 2 * mh;
             asUser.Left = mh;
             upper = asUser.Bottom;
@@ -65,11 +65,11 @@ namespace ExcelAddinInstaller
                 asUserDetail.Width = cw;
                 asUserDetail.Height = 2 * asUserDetail.Height;
             }
-            // C-2. AsUser
+            // AsUserDetail
             asUserDetail.Top = upper;
             asUserDetail.Left = 2 * mh;
             upper = asUserDetail.Bottom;
-            // D. Buttons
+            // Buttons
             btnOK.Top = btnCancel.Top = upper + 3 * mh;
             int right;
             btnCancel.Left = right = ClientSize.Width - (btnCancel.Width + mh);

@@ -105,7 +105,7 @@ namespace ValneRia
             CenterToScreen();
         }
 
-        //(S-1)「現在のシート」Buuton Click =====
+        //「現在のシート」Button Click =====
 
         private void BtnCurSht_Click(object sender, EventArgs e)  //Click
         {
@@ -114,7 +114,7 @@ namespace ValneRia
             Close();
         }
 
-        //(S-2)「全てのシート」Buuton Click =====
+        //「全てのシート」Button Click =====
 
         private void BtnAllSht_Click(object sender, EventArgs e)  //Click
         {
@@ -123,7 +123,7 @@ namespace ValneRia
             Close();
         }
 
-        //(S-3)「キャンセル」Buuton Click =====
+        //「キャンセル」Button Click =====
 
         private void BtnCancel_Click(object sender, EventArgs e)  //Click
         {
@@ -132,7 +132,7 @@ namespace ValneRia
             Close();
         }
 
-        //(S-4)Max値算出関数 =====
+        //Max値算出関数 =====
 
         private T Max<T>(params T[] nums)  //TはDouble、Int32等の実引数型
         {
@@ -145,9 +145,9 @@ namespace ValneRia
             return max;  //戻り値 = Max値
         }
 
-        //(S-5)ﾎﾞﾀﾝ背景、ﾌﾚｰﾑ変化 =====
+        //ﾎﾞﾀﾝ背景、ﾌﾚｰﾑ変化 =====
 
-        //(S-5.1)マウスカーソル乗り入れ(EntryとHoverは同じ事)
+        //マウスカーソル乗り入れ(EntryとHoverは同じ事)
         private void Btn_HoverIn(object sender, EventArgs e)
         {
             //ﾎﾞﾀﾝのﾌﾚｰﾑの色をGoldenrodに塗り替え、もとのｶﾗｰを保管庫に保管
@@ -157,7 +157,7 @@ namespace ValneRia
             ((Button)sender).FlatAppearance.BorderColor = Goldenrod;
         }
 
-        //(S-5.2)マウスカーソル離脱
+        //マウスカーソル離脱
         private void Btn_HoverOut(object sender, EventArgs e)
         {
             //ﾎﾞﾀﾝを元のﾌﾚｰﾑｶﾗｰに戻す
