@@ -21,16 +21,8 @@ namespace ValneRia
         #endregion
 
 
-        #region "列挙型"
-        #endregion
-
-
         #region "構造体"
         internal struct LogUndoRedo { internal Microsoft.Office.Interop.Excel.Range Range; internal string UndoStr; internal bool UndoFormulaArray; internal string RedoStr; internal bool RedoFormulaArray; }
-        #endregion
-
-
-        #region "メッセージ"
         #endregion
 
 
@@ -113,7 +105,7 @@ namespace ValneRia
         #region "初期関数テーブル作成"
         internal void UFuncTextList(out string[] ufNames, out Dictionary<string, ufexchFunc> excFunc)
         {
-            ufNames = new string[8];
+            ufNames = new string[numFunc];
 
             excFunc = new Dictionary<string, ufexchFunc>();
 

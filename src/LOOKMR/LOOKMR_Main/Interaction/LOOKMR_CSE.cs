@@ -145,7 +145,7 @@ namespace ValneRia{
                     return;
                 }
                 //再計算イベントが2つ以上あるとき２度目以後中止
-                if(disposeEvent==false){}else{
+                if(disposeEvent){
                     disposeEvent=false;
                     return;
                 }
@@ -193,7 +193,7 @@ namespace ValneRia{
                 return true;
             }else{
                 //渡されたホスト関数がTrueを返す限り動き続ける(FormClosingイベント発生時falseを返してループ終了)
-                if(LOOKMR_Form_CSE_Stop.CSE_Continue){}else{return true;}
+                if(!LOOKMR_Form_CSE_Stop.CSE_Continue){return true;}
             }
             return false;
         }
@@ -201,7 +201,7 @@ namespace ValneRia{
         /// 未確定の配列数式にセルを移動し確定させるキー送信準備
         /// </summary>
         private void SendKeyCSE(){
-            if(DialogStatus==0){
+            if(DialogStatus==DialogInactive){
                 Microsoft.VisualBasic.Interaction.AppActivate(xlTitle);
                 dynamic xlSheet=TargetCell.Worksheet;
                 try{
@@ -248,7 +248,7 @@ namespace ValneRia{
         }
 
         internal void ShowCSEstop(){
-            if(Interlocked.CompareExchange(ref DialogStatus,DialogActive,DialogInactive)==0){
+            if(Interlocked.CompareExchange(ref DialogStatus,DialogActive,DialogInactive)==DialogInactive){
                 formsController.HideProgressShowDialog();
                 if(LOOKMR_Form_CSE_Stop.CSE_Continue){
                     formsController.ShowCSEform();
@@ -295,9 +295,9 @@ namespace ValneRia{
             KeepChecking=false;
         }
         internal void ActiveWindowCheck(){
-            if(nDone<=0||TargetCell==null||DialogStatus!=DialogInactive||!LOOKMR_Form_CSE_Stop.CSE_Continue){}else{
+            if(nDone>0&&TargetCell!=null&&DialogStatus==DialogInactive&&LOOKMR_Form_CSE_Stop.CSE_Continue){
                 CurActWnd=NativeMethods.WIN32API_WND.GetForegroundWindow();
-                if(hwnd==CurActWnd){}else{
+                if(hwnd!=CurActWnd){
                     StringBuilder curWndTitle=new StringBuilder(254);
                     NativeMethods.WIN32API_WND.GetWindowText(CurActWnd,curWndTitle,254);
                     ShowCSEstop();
@@ -306,10 +306,10 @@ namespace ValneRia{
         }
         public void ActiveRangeCheck(object Sh,Excel.Range EventCell){
             try{
-                if(nDone<=0||TargetCell==null||DialogStatus!=DialogInactive||!LOOKMR_Form_CSE_Stop.CSE_Continue){}else{
+                if(nDone>0&&TargetCell!=null&&DialogStatus==DialogInactive&&LOOKMR_Form_CSE_Stop.CSE_Continue){
                     ActiCellAddr=EventCell.get_Address(RowAbsolute:true,ColumnAbsolute:true,External:true);
                     lastCellAddr=TargetCell.get_Address(true,true,Excel.XlReferenceStyle.xlA1,true);
-                    if(ActiCellAddr==lastCellAddr){}else{
+                    if(ActiCellAddr!=lastCellAddr){
                         ShowCSEstop();
                     }
                 }
