@@ -104,7 +104,7 @@ namespace ExcelAddinInstaller
                 exitCode = msiExec.ExitCode;
                 msiExec.Close();
 
-                InstallerMsg.RecordLog((@"Msi execution was finished with code : " + exitCode.ToString()));
+                InstallerMsg.RecordLog(@"Msi execution was finished with code : " + exitCode.ToString());
 
                 return exitCode;
             }
@@ -168,7 +168,7 @@ namespace ExcelAddinInstaller
 
 
                 // 埋め込んだmsiファイルのパスを取得
-                string resName = typeof(MsiProvider).Namespace + @".MsiSetupFiles" + @"." + Name + @".msi";
+                string resName = typeof(MsiProvider).Namespace + @"." + resourceFolder + @"." + Name + @".msi";
                 using (Stream srcStream = ThisAssembly.GetManifestResourceStream(resName))
                 {
                     // 出力先にmsiファイルの出力

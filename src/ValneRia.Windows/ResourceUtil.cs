@@ -27,12 +27,7 @@ namespace ValneRia
 
             using (StreamReader textStreamReader = new StreamReader(stream))
             {
-                if (textStreamReader != null)
-                {
-                    return textStreamReader.ReadToEnd();
-                }
-
-                return null;
+                return textStreamReader.ReadToEnd();
             }
         }
 
@@ -46,13 +41,7 @@ namespace ValneRia
 
             System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(stream);
             bmp.SetResolution(192, 192);
-
-            if (bmp != null)
-            {
-                return bmp;
-            }
-
-            return null;
+            return bmp;
         }
 
         public System.Drawing.Icon GetResourceIcon(string resourceName)
@@ -65,22 +54,12 @@ namespace ValneRia
 
             System.Drawing.Icon icon = new System.Drawing.Icon(stream);
             stream.Dispose();
-            if (icon != null)
-            {
-                return icon;
-            }
-            return null;
+            return icon;
         }
 
         public Object GetResourceFile(string resourceName)
         {
-            Object file = assembly.GetManifestResourceStream(resourcePath + resourceName);
-            if (file != null)
-            {
-                return file;
-            }
-
-            return null;
+            return assembly.GetManifestResourceStream(resourcePath + resourceName);
         }
 
         public string GetDirectlyPath()

@@ -149,25 +149,19 @@ namespace ValneRia
 
         private string GetAddInNamespace(Assembly addInAssembly)
         {
-            string Namespace = ((AssemblyCompanyAttribute)Attribute.GetCustomAttribute(addInAssembly, typeof(AssemblyCompanyAttribute))).Company;
-
-            return Namespace;
+            return ((AssemblyCompanyAttribute)Attribute.GetCustomAttribute(addInAssembly, typeof(AssemblyCompanyAttribute))).Company;
         }
 
 
         private string GetAddInName(Assembly addInAssembly)
         {
-            string ModuleName = ((AssemblyProductAttribute)Attribute.GetCustomAttribute(addInAssembly, typeof(AssemblyProductAttribute))).Product;
-
-            return ModuleName;
+            return ((AssemblyProductAttribute)Attribute.GetCustomAttribute(addInAssembly, typeof(AssemblyProductAttribute))).Product;
         }
 
 
         private Version GetAddInVersion(Assembly addinAssembly)
         {
-            Version version = addinAssembly.GetName().Version;
-
-            return version;
+            return addinAssembly.GetName().Version;
         }
 
 
@@ -255,17 +249,11 @@ namespace ValneRia
                     }
                 }
 
-                xlObject = default(T);
-
                 return returnvalue;
-
             }
             catch (Exception)
             {
                 return returnvalue;
-            }
-            finally
-            {
             }
         }
 
@@ -342,15 +330,15 @@ namespace ValneRia
                 }
                 else
                 {
-                    if (Chr == '"'.ToString())
+                    if (Chr == "\"")
                     {
                         isEnclose++;
                     }
-                    else if (Chr == '('.ToString() && isEnclose % 2 == 0)
+                    else if (Chr == "(" && isEnclose % 2 == 0)
                     {
                         parenthesisInCheck++;
                     }
-                    else if (Chr == ')'.ToString() && isEnclose % 2 == 0)
+                    else if (Chr == ")" && isEnclose % 2 == 0)
                     {
                         parenthesisInCheck--;
                     }
