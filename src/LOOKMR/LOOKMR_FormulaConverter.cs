@@ -22,12 +22,12 @@ namespace ValneRia
 
 
         #region "構造体"
-        internal struct LogUndoRedo { internal Microsoft.Office.Interop.Excel.Range Range; internal string UndoStr; internal bool UndoFormulaArray; internal string RedoStr; internal bool RedoFormulaArray; }
+        internal struct LogUndoRedo { internal Range Range; internal string UndoStr; internal bool UndoFormulaArray; internal string RedoStr; internal bool RedoFormulaArray; }
         #endregion
 
 
         #region "デリゲート"
-        internal delegate string ufexchFunc(string bFs, Microsoft.Office.Interop.Excel.Range singleCell, out bool isArrayFormula);
+        internal delegate string ufexchFunc(string bFs, Range singleCell, out bool isArrayFormula);
         #endregion
 
 
@@ -77,7 +77,7 @@ namespace ValneRia
         {
             // このコードを変更しないでください。クリーンアップ コードを上の Dispose(bool disposing) に記述します。  
             Dispose(true);
-            System.GC.SuppressFinalize(this);
+            GC.SuppressFinalize(this);
         }
         #endregion
 
@@ -131,7 +131,7 @@ namespace ValneRia
 
 
         #region "関数を変換（共通操作メソッド）"
-        internal int EXCH_MRFORMULAS(ref Microsoft.Office.Interop.Excel.Application xlApp)
+        internal int EXCH_MRFORMULAS(ref Application xlApp)
         {
             var pxlApp = new xl_SetForRun.Xl_SFR(ref xlApp);
 
@@ -141,8 +141,8 @@ namespace ValneRia
             {
                 //変換開始
                 {
-                    Microsoft.Office.Interop.Excel.Sheets targetSheets = null;
-                    Microsoft.Office.Interop.Excel.Worksheet[] targetWorkSheets = null;
+                    Sheets targetSheets = null;
+                    Worksheet[] targetWorkSheets = null;
 
                     try
                     {
@@ -160,7 +160,7 @@ namespace ValneRia
                             {
                                 case 1:         // 選択シート
                                     {
-                                        Microsoft.Office.Interop.Excel.Window activeWindow = xlApp.ActiveWindow;
+                                        Window activeWindow = xlApp.ActiveWindow;
 
                                         targetSheets = activeWindow.SelectedSheets;
 
@@ -187,17 +187,17 @@ namespace ValneRia
                     }
 
                     List<string> tarFormulaStrings = new List<string>();
-                    List<Microsoft.Office.Interop.Excel.Range> formulaCells = new List<Microsoft.Office.Interop.Excel.Range>();
+                    List<Range> formulaCells = new List<Range>();
 
                     try
                     {
                         foreach (var targetWorkSheet in targetWorkSheets)
                         {
-                            Microsoft.Office.Interop.Excel.Range uRange = targetWorkSheet.UsedRange;
+                            Range uRange = targetWorkSheet.UsedRange;
 
                             try
                             {
-                                List<string> formulaStrings; List<Microsoft.Office.Interop.Excel.Range> formulaRanges;
+                                List<string> formulaStrings; List<Range> formulaRanges;
 
                                 GetTarFormulaStringsAndCells(ref xlApp, ref uRange, out formulaStrings, out formulaRanges);
 
@@ -244,7 +244,7 @@ namespace ValneRia
                                         {
                                             SetFormulaToCell(ref xlApp, formulaCells[i], sFormulaTe);
                                         }
-                                        catch (System.Runtime.InteropServices.COMException) { Xl_DotNetTools.ReleaseOfficeObject(formulaCells[i]); continue; }
+                                        catch (COMException) { Xl_DotNetTools.ReleaseOfficeObject(formulaCells[i]); continue; }
 
                                         exchedCellCnt++;
 
@@ -317,8 +317,8 @@ namespace ValneRia
 
 
         #region "数式セルの配列取得"
-        internal void GetTarFormulaStringsAndCells(ref Microsoft.Office.Interop.Excel.Application xlApp, ref Microsoft.Office.Interop.Excel.Range dataRange,
-            out List<string> formulas, out List<Microsoft.Office.Interop.Excel.Range> formulaCells)
+        internal void GetTarFormulaStringsAndCells(ref Application xlApp, ref Range dataRange,
+            out List<string> formulas, out List<Range> formulaCells)
         {
             dynamic[,] fsRng = GetFormulasOfRange(ref dataRange, ref xlApp);
 
@@ -326,13 +326,13 @@ namespace ValneRia
             int cCnt = dataRange.Columns.Count;
 
             formulas = new List<string>();
-            formulaCells = new List<Microsoft.Office.Interop.Excel.Range>();
+            formulaCells = new List<Range>();
 
             for (int row = 1; row <= rCnt; row++)
             {
                 for (int col = 1; col <= cCnt; col++)
                 {
-                    Microsoft.Office.Interop.Excel.Range cell = dataRange[row, col]; //数式のあるセルを取得
+                    Range cell = dataRange[row, col]; //数式のあるセルを取得
                     try
                     {
                         string sFormula = fsRng[row, col];         //数式取得（存在しない場合は""が返る）
@@ -363,7 +363,7 @@ namespace ValneRia
 
 
         #region "数式をセルに入力（バージョンによって関数を変える）"
-        internal void SetFormulaToCell(ref Application xlApp, Microsoft.Office.Interop.Excel.Range formulaCell, in string formulaString)
+        internal void SetFormulaToCell(ref Application xlApp, Range formulaCell, in string formulaString)
         {
             if (double.Parse(xlApp.Version, System.Globalization.CultureInfo.InvariantCulture) >= 16)
             {
@@ -385,14 +385,14 @@ namespace ValneRia
 
 
         #region "範囲内の数式をすべて配列で返す"
-        internal dynamic GetFormulasOfRange(ref Microsoft.Office.Interop.Excel.Range dataRange, ref Microsoft.Office.Interop.Excel.Application xlApp)
+        internal dynamic GetFormulasOfRange(ref Range dataRange, ref Application xlApp)
         {
             int rCnt = dataRange.Rows.Count;
             int cCnt = dataRange.Columns.Count;
 
             double xlVer = double.Parse(xlApp.Version, System.Globalization.CultureInfo.InvariantCulture);
 
-            Microsoft.Office.Interop.Excel.XlReferenceStyle rStyle = xlApp.ReferenceStyle; //参照方法を記録
+            XlReferenceStyle rStyle = xlApp.ReferenceStyle; //参照方法を記録
 
             object[,] tFsRng;
 
@@ -402,7 +402,7 @@ namespace ValneRia
                 {
                     tFsRng = new object[2, 2];
 
-                    if (rStyle == Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1)
+                    if (rStyle == XlReferenceStyle.xlA1)
                     {
                         try { tFsRng[1, 1] = ((dynamic)dataRange).Formula2; }
                         catch { tFsRng[1, 1] = dataRange.Formula; }
@@ -415,7 +415,7 @@ namespace ValneRia
                 }
                 else
                 {
-                    if (rStyle == Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1)
+                    if (rStyle == XlReferenceStyle.xlA1)
                     {
                         try { tFsRng = ((dynamic)dataRange).Formula2; }
                         catch { tFsRng = dataRange.Formula; }
@@ -432,11 +432,11 @@ namespace ValneRia
                 if (rCnt == 1 && cCnt == 1)   //範囲セルが単一セルだとなぜか文字列になるのでその場合のみ配列化
                 {
                     tFsRng = new object[2, 2];
-                    if (rStyle == Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1) { tFsRng[1, 1] = dataRange.Formula; } else { tFsRng[1, 1] = dataRange.FormulaR1C1; }
+                    if (rStyle == XlReferenceStyle.xlA1) { tFsRng[1, 1] = dataRange.Formula; } else { tFsRng[1, 1] = dataRange.FormulaR1C1; }
                 }
                 else
                 {
-                    if (rStyle == Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1) { tFsRng = dataRange.Formula; } else { tFsRng = dataRange.FormulaR1C1; }
+                    if (rStyle == XlReferenceStyle.xlA1) { tFsRng = dataRange.Formula; } else { tFsRng = dataRange.FormulaR1C1; }
                 }
             }
 
@@ -518,7 +518,7 @@ namespace ValneRia
 
 
         #region "各関数ごとに置き換え"
-        internal string ExchangeFunctions(string sFormulaT, Microsoft.Office.Interop.Excel.Range formulaCell, out bool isArrayFormula)
+        internal string ExchangeFunctions(string sFormulaT, Range formulaCell, out bool isArrayFormula)
         {
             isArrayFormula = formulaCell.HasArray;
 
@@ -653,7 +653,7 @@ namespace ValneRia
         #region "各関数ごとの処理"
 
         #region "(関数なし)"
-        internal string EXC_VLOOKMR(string bFs, Microsoft.Office.Interop.Excel.Range singleCell, out bool formulaType)
+        internal string EXC_VLOOKMR(string bFs, Range singleCell, out bool formulaType)
         {
             formulaType = false;
 
@@ -664,7 +664,7 @@ namespace ValneRia
 
             string scanAddr;
 
-            Microsoft.Office.Interop.Excel.Worksheet sheet = singleCell.Worksheet;
+            Worksheet sheet = singleCell.Worksheet;
             try
             {
                 //①検索値が単一セルであること
@@ -748,7 +748,7 @@ namespace ValneRia
         }
 
 
-        internal string EXC_HLOOKMR(string bFs, Microsoft.Office.Interop.Excel.Range singleCell, out bool formulaType)
+        internal string EXC_HLOOKMR(string bFs, Range singleCell, out bool formulaType)
         {
             formulaType = false;
 
@@ -759,7 +759,7 @@ namespace ValneRia
 
             string scanAddr;
 
-            Microsoft.Office.Interop.Excel.Worksheet sheet = singleCell.Worksheet;
+            Worksheet sheet = singleCell.Worksheet;
             try
             {
                 //①検索値が単一セルであること
@@ -845,7 +845,7 @@ namespace ValneRia
 
 
         #region "条件検索列で縦スキャン 数式形式"
-        internal string EXC_VLOOKMRIF(string bFs, Microsoft.Office.Interop.Excel.Range singleCell, out bool formulaType)
+        internal string EXC_VLOOKMRIF(string bFs, Range singleCell, out bool formulaType)
         {
             formulaType = true;
 
@@ -861,7 +861,7 @@ namespace ValneRia
 
             if (strA_Length < 4) return "";
 
-            Microsoft.Office.Interop.Excel.Worksheet sheet = singleCell.Worksheet;
+            Worksheet sheet = singleCell.Worksheet;
 
             //①表の右端から何列目か
             int iAnswScanCol = 0;
@@ -886,7 +886,7 @@ namespace ValneRia
                                 int.TryParse(Xl_DotNetTools.EvaluateWithCell(strA[i + 1], ref singleCell), out b);
                                 if (b == 0 || b * flg < 0) return "";
 
-                                flg = b / System.Math.Abs(b);
+                                flg = b / Math.Abs(b);
 
                                 continue;
                             }
@@ -900,7 +900,7 @@ namespace ValneRia
                                     var table = sheet.Evaluate(strA[i]);
                                     try
                                     {
-                                        if (!(table is Microsoft.Office.Interop.Excel.Range)) return "";
+                                        if (!(table is Range)) return "";
                                     }
                                     finally { Xl_DotNetTools.ReleaseOfficeObject(table); }
 
@@ -998,7 +998,7 @@ namespace ValneRia
 
 
         #region "条件検索行で横スキャン 行指定形式"
-        internal string EXC_HLOOKMRIF(string bFs, Microsoft.Office.Interop.Excel.Range singleCell, out bool formulaType)
+        internal string EXC_HLOOKMRIF(string bFs, Range singleCell, out bool formulaType)
         {
             formulaType = true;
 
@@ -1013,7 +1013,7 @@ namespace ValneRia
 
             if (strA_Length < 4) return "";
 
-            Microsoft.Office.Interop.Excel.Worksheet sheet = singleCell.Worksheet;
+            Worksheet sheet = singleCell.Worksheet;
 
             //①表の左端から何列目か
             int iAnswScanRow = 0;
@@ -1038,7 +1038,7 @@ namespace ValneRia
                                 int.TryParse(Xl_DotNetTools.EvaluateWithCell(strA[i + 1], ref singleCell), out b);
                                 if (b == 0 || b * flg < 0) return "";
 
-                                flg = b / System.Math.Abs(b);
+                                flg = b / Math.Abs(b);
 
                                 continue;
                             }
@@ -1052,7 +1052,7 @@ namespace ValneRia
                                     var table = sheet.Evaluate(strA[i]);
                                     try
                                     {
-                                        if (!(table is Microsoft.Office.Interop.Excel.Range)) return "";
+                                        if (!(table is Range)) return "";
                                     }
                                     finally { Xl_DotNetTools.ReleaseOfficeObject(table); }
 
@@ -1148,7 +1148,7 @@ namespace ValneRia
 
 
         #region "条件検索(左上から横スキャン 縦スキャン)"
-        internal string EXC_LOOKMRLT(string bFs, Microsoft.Office.Interop.Excel.Range singleCell, out bool formulaType)
+        internal string EXC_LOOKMRLT(string bFs, Range singleCell, out bool formulaType)
         {
             formulaType = false;
 
@@ -1165,7 +1165,7 @@ namespace ValneRia
 
             //①スキャン形式が左上から 横スキャン 縦スキャン形式
             {
-                Microsoft.Office.Interop.Excel.Worksheet sheet = singleCell.Worksheet;
+                Worksheet sheet = singleCell.Worksheet;
                 try
                 {
                     scanAddrI = strA[0];
@@ -1243,7 +1243,7 @@ namespace ValneRia
 
 
         #region "条件検索（左下から横スキャン 縦スキャン）"
-        internal string EXC_LOOKMRLB(string bFs, Microsoft.Office.Interop.Excel.Range singleCell, out bool formulaType)
+        internal string EXC_LOOKMRLB(string bFs, Range singleCell, out bool formulaType)
         {
             formulaType = false;
 
@@ -1260,7 +1260,7 @@ namespace ValneRia
 
             //①スキャン形式が左下から 横スキャン 縦スキャン形式
             {
-                Microsoft.Office.Interop.Excel.Worksheet sheet = singleCell.Worksheet;
+                Worksheet sheet = singleCell.Worksheet;
                 try
                 {
                     scanAddrI = strA[0];
@@ -1337,7 +1337,7 @@ namespace ValneRia
 
 
         #region "条件検索（右上から横スキャン 縦スキャン）"
-        internal string EXC_LOOKMRRT(string bFs, Microsoft.Office.Interop.Excel.Range singleCell, out bool formulaType)
+        internal string EXC_LOOKMRRT(string bFs, Range singleCell, out bool formulaType)
         {
             formulaType = false;
 
@@ -1354,7 +1354,7 @@ namespace ValneRia
 
             //①スキャン形式が右上から 横スキャン 縦スキャン形式
             {
-                Microsoft.Office.Interop.Excel.Worksheet sheet = singleCell.Worksheet;
+                Worksheet sheet = singleCell.Worksheet;
                 try
                 {
                     scanAddrI = strA[0];
@@ -1431,7 +1431,7 @@ namespace ValneRia
 
 
         #region "条件検索（右下から横スキャン 縦スキャン）"
-        internal string EXC_LOOKMRRB(string bFs, Microsoft.Office.Interop.Excel.Range singleCell, out bool formulaType)
+        internal string EXC_LOOKMRRB(string bFs, Range singleCell, out bool formulaType)
         {
             formulaType = false;
 
@@ -1448,7 +1448,7 @@ namespace ValneRia
 
             //①スキャン形式が右下から 横スキャン 縦スキャン形式
             {
-                Microsoft.Office.Interop.Excel.Worksheet sheet = singleCell.Worksheet;
+                Worksheet sheet = singleCell.Worksheet;
                 try
                 {
                     scanAddrI = strA[0];
