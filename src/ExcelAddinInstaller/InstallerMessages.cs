@@ -352,5 +352,5 @@ namespace ExcelAddinInstaller
             }
             return typeof(InstallerMsg).GetField("_" + name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null).ToString();
         }
-    }   // clsss InstallerMsg
+    }   // class InstallerMsg
 }   // namespace ExcelAddinInstaller

@@ -9,8 +9,6 @@ using Office = Microsoft.Office.Core;
 using Excel = Microsoft.Office.Interop.Excel;
 using Extensibility;
 
-using ValneRia;
-
 namespace ValneRia
 {
     internal partial class LOOKMR_Contents : IDTExtensibility2, Office.IRibbonExtensibility
@@ -194,7 +192,7 @@ namespace ValneRia
         /// </summary>
         /// <param name="xllName">アドインＦファイル名</param>
         /// <returns>見つからなければそのまま null を返す</returns>
-        private Excel.AddIn FindRegisterdAddIn(Excel.AddIns xlAddIns, string xllName)
+        private Excel.AddIn FindRegisteredAddIn(Excel.AddIns xlAddIns, string xllName)
         {
             Excel.AddIn ret = null;
             foreach (Excel.AddIn xl in xlAddIns)
@@ -231,14 +229,14 @@ namespace ValneRia
                     //既に連携済みならそれを継続使用
                     if (xll == null)
                     {
-                        xll = FindRegisterdAddIn(adIns, XllName);
+                        xll = FindRegisteredAddIn(adIns, XllName);
                     }
 
                     //連携未のとき
                     if (xll == null)
                     {
                         //連託予定先のオブジェクトのフルパス
-                        string xllFUP = resourceUtil.GetDirectlyPath() + @"\Resources\" + XllName;
+                        string xllFUP = resourceUtil.GetDirectoryPath() + @"\Resources\" + XllName;
 
                         if (!File.Exists(xllFUP))
                         {
@@ -256,7 +254,7 @@ namespace ValneRia
                 {
                     CommonForm fm = new CommonForm();
                     fm.Text = xl_DotNetTools.LoadFailMessage("title");
-                    fm.Label.Text = resourceUtil.GetDirectlyPath() + "\r\n" + xl_DotNetTools.LoadFailMessage("message") + "\r\n" + e.Message;
+                    fm.Label.Text = resourceUtil.GetDirectoryPath() + "\r\n" + xl_DotNetTools.LoadFailMessage("message") + "\r\n" + e.Message;
                     fm.Cancel_Btn.Visible = false;
                     fm.ShowDialog();
                     fm.Dispose();

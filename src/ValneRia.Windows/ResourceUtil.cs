@@ -62,7 +62,7 @@ namespace ValneRia
             return assembly.GetManifestResourceStream(resourcePath + resourceName);
         }
 
-        public string GetDirectlyPath()
+        public string GetDirectoryPath()
         {
             return Path.GetDirectoryName(assembly.Location);
         }
